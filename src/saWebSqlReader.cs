@@ -227,6 +227,38 @@ namespace saWebSqlHelper
             }
         }
         // -------
+        public String ExecuteSql_AsLines_WithFileRefStamp(String sqlProcName, String bsParameterLines, bool fWithTransaction, bool WithKnrAndUid, bool fUseSessionId, String knr, String uid, String pwd, String session_id, String session_addr, String bsOriginalFileName, String bsBase64Data)
+        {
+            bool granted = this.GetPermissionGranted(sqlProcName, fUseSessionId, ref knr, ref uid, pwd, session_id, session_addr);
+
+            // ---
+            if (granted)
+            {
+                // die Datei als Blob ablegen, ihr Stempel wird letzter Parameter jedes Aufrufs
+                String bsStamp = saWebSqlHelperTools.csvEncode(ExecuteSql_PutFileRef(bsOriginalFileName, bsBase64Data));
+                if (Error) return "";
+                StringBuilder sb = new StringBuilder();
+                if (String.IsNullOrEmpty(bsParameterLines)) sb.Append(bsStamp);
+                else
+                {
+                    foreach (String line in bsParameterLines.Replace("\r", "").Split('\n'))
+                    {
+                        if (!String.IsNullOrEmpty(line)) sb.Append(line + ";" + bsStamp + "\n");
+                    }
+                }
+                String bsCall = MakeSqlStatement(sqlProcName, sb.ToString(), fWithTransaction, WithKnrAndUid, knr, uid);
+                return ExecuteSql(bsCall);
+            }
+            else
+            {
+                if (String.IsNullOrEmpty(ErrorMessage))
+                {
+                    ErrorMessage = "Die Berechtigung fuer den angeforderten Vorgang konnte nicht bestätigt werden.";
+                }
+                return "";
+            }
+        }
+        // -------
         public String ExecuteSql_GetBlob_AsLines(String sqlProcName, String bsParameterLines, bool fWithTransaction, bool WithKnrAndUid, bool fUseSessionId, String knr, String uid, String pwd, String session_id, String session_addr)
         {
             bool granted = this.GetPermissionGranted(sqlProcName, fUseSessionId, ref knr, ref uid, pwd, session_id, session_addr);
