@@ -235,7 +235,7 @@ namespace saWebSqlHelper
             if (granted)
             {
                 // die Datei als Blob ablegen, ihr Stempel wird letzter Parameter jedes Aufrufs
-                String bsStamp = saWebSqlHelperTools.csvEncode(ExecuteSql_PutFileRef(bsOriginalFileName, bsBase64Data));
+                String bsStamp = ExecuteSql_PutFileRef(bsOriginalFileName, bsBase64Data);
                 if (Error) return "";
                 StringBuilder sb = new StringBuilder();
                 if (String.IsNullOrEmpty(bsParameterLines)) sb.Append(bsStamp);
