@@ -165,33 +165,19 @@ def read_rpc_params(data):
             pos += 4 + 5
             length = struct.unpack_from("<i", data, pos)[0]
             pos += 4
-            values.append(data[pos:pos + max(length, 0)].decode("utf-16-le") if length >= 0 else None)
-            pos += max(length, 0)
-        elif kind == 0x26:  # INTN
-            pos += 1
-            length = data[pos]
-            values.append(int.from_bytes(data[pos + 1:pos + 1 + length], "little", signed=True) if length else None)
-            pos += 1 + length
-        elif kind in (0xA5, 0xE7):  # VARBINARY, NVARCHAR
-            maxlen = struct.unpack_from("<H", data, pos)[0]
-            pos += 2 + (5 if kind == 0xE7 else 0)
-            if maxlen == 0xFFFF:  # PLP
-                total = struct.unpack_from("<Q", data, pos)[0]
-                pos += 8
-                value = None if total == 0xFFFFFFFFFFFFFFFF else b""
-                while value is not None:
-                    chunk = struct.unpack_from("<I", data, pos)[0]
-                    pos += 4
-                    if chunk == 0:
-                        break
-                    value += data[pos:pos + chunk]
-                    pos += chunk
-            else:
-                length = struct.unpack_from("<H", data, pos)[0]
-                pos += 2
-                value = None if length == 0xFFFF else data[pos:pos + length]
-                pos += 0 if length == 0xFFFF else length
-            values.append(value.decode("utf-16-le") if kind == 0xE7 and value is not None else value)
+            values.append(data[pos:pos + length].decode("utf-16-le"))
+            pos += length
+        elif kind == 0xA5:  # VARBINARY(MAX) as PLP: total length, chunks, terminator
+            pos += 2 + 8
+            value = b""
+            while True:
+                chunk = struct.unpack_from("<I", data, pos)[0]
+                pos += 4
+                if chunk == 0:
+                    break
+                value += data[pos:pos + chunk]
+                pos += chunk
+            values.append(value)
         else:
             raise ValueError("RPC parameter type 0x%02X is not supported" % kind)
     return values

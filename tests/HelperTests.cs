@@ -90,7 +90,7 @@ public class HelperTests
     }
 
     [Fact]
-    public void SettingIsStoredEncrypted()
+    public void SetSettingThenGetSettingGivesTheValueBack()
     {
         saWebSqlHelperTools.SetSetting("testvalue", "Driver=FreeTDS;Port=1");
         Assert.Equal("Driver=FreeTDS;Port=1", saWebSqlHelperTools.GetSetting("testvalue"));
