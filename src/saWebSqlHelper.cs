@@ -70,7 +70,7 @@ namespace saWebSqlHelper
 
         public string EchoBase64()
         {
-            var bytes = Encoding.UTF8.GetBytes(saWebSqlHelperTools.ReadFileAndDeleteAfter(GetRequestFileName()));
+            var bytes = Encoding.UTF8.GetBytes(saWebSqlHelperTools.ReadFileAndDeleteAfter(GetRequestFileName()) ?? "");
             return Convert.ToBase64String(bytes);
         }
 
@@ -121,10 +121,10 @@ namespace saWebSqlHelper
                 if(!string.IsNullOrEmpty(RequestData))
                 {
                     RequestParams = new Dictionary<string, string?>();
-                    foreach(string sKeyValue in RequestData.Split(new char[] {'&'}))
+                    foreach(string sKeyValue in RequestData.Split(new char[] {'&'}, StringSplitOptions.RemoveEmptyEntries))
                     {
                         string[] param = sKeyValue.Split(new char[] { '=' });
-                        RequestParams.Add(param[0], saWebSqlHelperTools.decodeUriParameter(param[1]));
+                        RequestParams[param[0]] = saWebSqlHelperTools.decodeUriParameter(param.Length > 1 ? param[1] : "");
                     }
                 }
             }

@@ -142,6 +142,7 @@ namespace saWebSqlHelper
                         case 't': sb.Append('\t'); break;
                         case 's': sb.Append(';'); break;
                         case 'q': sb.Append('"'); break;
+                        case '\'' when bForSql: sb.Append("''"); break;
                         default: sb.Append(c); break;
                     }
                     bEmbedded = false;
@@ -182,7 +183,7 @@ namespace saWebSqlHelper
                     {
                         if (objSetting.LocalName == bsName)
                         {
-                            if (null != objSetting.InnerText)
+                            if (!string.IsNullOrEmpty(objSetting.InnerText))
                             {
                                 sResult = new saWebSqlEncrypt().DecryptString(GetInternalKey(), objSetting.InnerText);
                             }
@@ -232,6 +233,12 @@ namespace saWebSqlHelper
                     break;
                 }
                 objParagraph = objParagraph.NextSibling;
+            }
+            if (null == objParagraph)
+            {
+                // Abschnitt fehlt: anlegen und den Wert darin setzen.
+                m_Settings.DocumentElement.AppendChild(m_Settings.CreateElement(bsParagraph));
+                SetSetting(bsName, bsValue, bsParagraph);
             }
         }
 

@@ -58,11 +58,14 @@ namespace saWebSqlHelper
         public string callSimpleRequest(string bsURI, string bsMethod, string bsPostedContentType, string bsDataToPost)
         {
             m_Success = false;
-            HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create(bsURI);
+            m_LastMessage = null;
+            m_ContentType = null;
+            HttpWebRequest objRequest;
 
             // zu postende Daten schreiben.
             try
             {
+                objRequest = (HttpWebRequest)WebRequest.Create(bsURI);
                 if (!string.IsNullOrEmpty(bsMethod) && bsMethod.ToUpperInvariant() == "POST")
                 {
                     objRequest.Method = "POST";
@@ -75,7 +78,7 @@ namespace saWebSqlHelper
 
                     if (!string.IsNullOrEmpty(bsDataToPost))
                     {
-                        StreamWriter objStreamWriter = new StreamWriter(objRequestStream, Encoding.UTF8);
+                        StreamWriter objStreamWriter = new StreamWriter(objRequestStream, new UTF8Encoding(false));
                         objStreamWriter.Write(bsDataToPost);
                         objStreamWriter.Flush();
                     }

@@ -37,6 +37,7 @@ namespace saWebSqlHelper
         {
             try
             {
+                if (m_OdbcConnection != null) m_OdbcConnection.Close();
                 m_OdbcConnection = new OdbcConnection(bsConnectString);
                 m_OdbcConnection.Open();
             }
@@ -320,7 +321,7 @@ namespace saWebSqlHelper
                 first = true;
             }
             // ---
-            foreach (String s in line.Split(';'))
+            foreach (String s in String.IsNullOrEmpty(line) ? new String[0] : line.Split(';'))
             {
                 if (first) sb.Append(",");
                 sb.Append(MakeSqlParameter(s));
@@ -400,10 +401,11 @@ namespace saWebSqlHelper
         public String ExecuteSql_PutFileRef(String bsOriginalFileName, String bsBase64Data)
         {
             String MD5;
+            ErrorMessage = null;
+            // convert to a file
+            String bsNewFileName = System.IO.Path.GetTempPath() + System.IO.Path.GetRandomFileName();
             try
             {
-                // convert to a file
-                String bsNewFileName = System.IO.Path.GetTempPath() + System.IO.Path.GetRandomFileName();
                 byte[] data = Convert.FromBase64String(bsBase64Data);
                 System.IO.File.WriteAllBytes(bsNewFileName, data);
                 MD5 = saWebSqlHelperTools.getMD5FromFile(bsNewFileName);
@@ -423,13 +425,13 @@ namespace saWebSqlHelper
                         String Extension = System.IO.Path.GetExtension(bsOriginalFileName).Replace("'", "").TrimStart('.');
                         // save blob as a new record
                         BlobId = ExecuteSql_PutBlobFromFile(bsNewFileName);
+                        // without a stored blob there is nothing to reference
+                        if (Error) return "";
                         // reference the new blob
                         bsCall = "EXECUTE up_Append_FileRef '" + MD5 + "',1, " + BlobId.ToString() + ",1,0,'(upload)','','" + FileHandle + "','" + Extension + "'";
                         command = new OdbcCommand(bsCall, m_OdbcConnection);
                         command.ExecuteNonQuery();
                     }
-                    // delete the uploaded file
-                    saWebSqlHelperTools.DeleteFile(bsNewFileName);
                 }
                 else
                 {
@@ -441,6 +443,11 @@ namespace saWebSqlHelper
             {
                 HandleException(e);
                 return "";
+            }
+            finally
+            {
+                // delete the uploaded file
+                saWebSqlHelperTools.DeleteFile(bsNewFileName);
             }
         }
 

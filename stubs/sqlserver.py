@@ -123,6 +123,8 @@ class Database:
         statements = self.procedures.get(self.key(name))
         if statements is None:
             raise sqlite3.Error("Could not find stored procedure '%s'." % name)
+        if args and not any(re.search(r"\?\d", statement) for statement in statements):
+            raise sqlite3.Error("Procedure %s has no parameters and arguments were supplied." % name)
         for statement in statements[:-1]:
             self.db.execute(statement, bound(statement, args))
         return self.run(statements[-1], bound(statements[-1], args), 0xFF) + RETURNSTATUS + done(0xFE)

@@ -30,6 +30,7 @@ public class HelperTests
         objHelper.SetRequest("r2", sPath);
         Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes("a=ä")), objHelper.EchoBase64());
         Assert.False(File.Exists(sPath + "\\r2.request"));
+        Assert.Equal("", objHelper.EchoBase64());
 
         objHelper.SetRequest("/../x", sPath);
         Assert.Throws<ArgumentException>(() => objHelper.Echo());
@@ -49,6 +50,11 @@ public class HelperTests
         Assert.Equal("", objHelper.GetParameter("missing"));
         objHelper.ClearParameters();
         Assert.Equal("", objHelper.GetParameter("itc_knr"));
+
+        objHelper = new saWebSqlHelper.saWebSqlHelper();
+        Assert.True(objHelper.ParseRequestFromString("a=1&b&a=2&"));
+        Assert.Equal("2", objHelper.GetParameter("a"));
+        Assert.Equal("", objHelper.GetParameter("b"));
     }
 
     [Fact]
@@ -95,6 +101,7 @@ public class HelperTests
         saWebSqlHelperTools.SetSetting("testvalue", "Driver=FreeTDS;Port=1");
         Assert.Equal("Driver=FreeTDS;Port=1", saWebSqlHelperTools.GetSetting("testvalue"));
         Assert.Equal("dflt", saWebSqlHelperTools.GetSetting("missing", "dflt"));
+        Assert.Equal("dflt", saWebSqlHelperTools.GetSetting("knr", "dflt"));
     }
 
     [Fact]
@@ -109,7 +116,7 @@ public class HelperTests
             for (int n = 0; n < 2; n++)
             {
                 HttpListenerContext ctx = objListener.GetContext();
-                string sBody = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                string sBody = new StreamReader(ctx.Request.InputStream, new UTF8Encoding(false), false).ReadToEnd();
                 byte[] reply = Encoding.UTF8.GetBytes(ctx.Request.HttpMethod + ":" + ctx.Request.ContentType + ":" + sBody);
                 ctx.Response.ContentType = "text/plain; charset=utf-8";
                 ctx.Response.OutputStream.Write(reply);

@@ -71,6 +71,13 @@ public class SqlTests : IClassFixture<SqlServerStub>
         Assert.Equal(sStamp, PutFile("job 8"));
         Assert.Equal(sBlobs, Query("SELECT COUNT(*) AS n FROM ut_Blobs"));
         Assert.Equal("", PutFile(""));
+
+        IsaWebSqlReader objReader = new saWebSqlReader();
+        Assert.True(objReader.Connect(m_Connect));
+        objReader.ExecuteSql("SELECT x FROM missing");
+        Assert.Equal(sStamp, objReader.ExecuteSql_PutFileRef("Datei.txt", Convert.ToBase64String(Encoding.UTF8.GetBytes("job 8"))));
+        Assert.False(objReader.Error);
+        objReader.Close();
     }
 
     [Fact]
@@ -104,6 +111,10 @@ public class SqlTests : IClassFixture<SqlServerStub>
         string sStamp = PutFile("job 5");
         IsaWebSqlResult objResult = Request("asp_purpose=dbo.itcproc_web_Get_FileRef&asp_content=1001%3Bdemo%3B" + sStamp).ExecuteSql_Direct(m_Connect);
         Assert.Equal(sStamp, objResult.GetCsvResult().getFieldValueByName("FileStamp"));
+        objResult = Request("asp_purpose=dbo.itcproc_hybrid_Check_Permission&asp_content=1001%3BRock%5C%27n%5C%27Roll").ExecuteSql_Direct(m_Connect);
+        Assert.Equal("Rock'n'Roll", objResult.GetCsvResult().getFieldValueByName("Uid"));
+        objResult = Request("asp_purpose=up_Add_Blobs").ExecuteSql_Direct(m_Connect);
+        Assert.Equal("", objResult.GetErrorMessage());
     }
 
     [Fact]
