@@ -123,7 +123,7 @@ class Database:
         statements = self.procedures.get(self.key(name))
         if statements is None:
             raise sqlite3.Error("Could not find stored procedure '%s'." % name)
-        if args and not any(re.search(r"\?\d", statement) for statement in statements):
+        if args and not any(bound(statement, args) for statement in statements):
             raise sqlite3.Error("Procedure %s has no parameters and arguments were supplied." % name)
         for statement in statements[:-1]:
             self.db.execute(statement, bound(statement, args))
