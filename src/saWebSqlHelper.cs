@@ -332,7 +332,7 @@ namespace saWebSqlHelper
             if (string.IsNullOrEmpty(bsConnect)) { bsConnect = saWebSqlHelperTools.GetSetting("connect"); }
             saWebSqlResult objResult = new saWebSqlResult();
             IsaWebSqlReader objMyQuery = new saWebSqlReader();
-            string ?purpose = GetParameter("asp_purpose"); // Anwendungs-Zweck
+            string? purpose = GetParameter("asp_purpose"); // Anwendungs-Zweck
             string? content = GetParameter("asp_content"); // Daten
             if (objMyQuery.Connect(bsConnect))
             {

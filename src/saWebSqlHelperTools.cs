@@ -39,7 +39,7 @@ namespace saWebSqlHelper
         /// <returns></returns>
         static public string? encodeUriParameter(string? bsValue)
         {
-            return HttpUtility.UrlEncode(bsValue); ;
+            return HttpUtility.UrlEncode(bsValue);
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace saWebSqlHelper
         /// <returns></returns>
         static public string? decodeUriParameter(string? bsValue)
         {
-            return HttpUtility.UrlDecode(bsValue); ;
+            return HttpUtility.UrlDecode(bsValue);
         }
 
         /// <summary>
@@ -327,7 +327,7 @@ namespace saWebSqlHelper
             if (!Directory.Exists(lpName))
             {
                 int i = lpName.Length;
-                while (i > 2 && (lpName[i - 1] != '\\' || lpName[i - 1] != '\\')) { i = i - 1; }
+                while (i > 2 && lpName[i - 1] != '\\') { i = i - 1; }
                 // Get Parent: 
                 if (false == CreateDirEx(lpName.Substring(0, i)))
                 {
