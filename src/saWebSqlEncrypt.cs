@@ -48,9 +48,9 @@ namespace saWebSqlHelper
                         }
                     }
                 }
-                byte[] hkResult = File.ReadAllBytes(bsFileName);
+                byte[] btResult = File.ReadAllBytes(bsFileName);
                 saWebSqlHelperTools.DeleteFile(bsFileName);
-                return Convert.ToBase64String(hkResult);
+                return Convert.ToBase64String(btResult);
             }
             catch (Exception e)
             {

@@ -172,7 +172,7 @@ namespace saWebSqlHelper
             bool bInTransaction = GetParameter("asp_transaction") != "0"; // im Transaktionsrahmen
             bool bByKnr = GetParameter("asp_byKnr") != "0"; // Verbindung : Kunde ODER User
             string? sessionId = GetParameter("asp_session_id");
-            string? bsRemoteAdd = GetParameter("remote_addr");
+            string? bsRemoteAddr = GetParameter("remote_addr");
             string? sKnr = GetParameter("itc_knr");
             string? sUid = GetParameter("itc_uid");
             string? sPwd = GetParameter("itc_pwd");
@@ -181,7 +181,7 @@ namespace saWebSqlHelper
 
             if (objMyQuery.Connect(bsConnect))
             {
-                objResult.bsResult = objMyQuery.ExecuteSql_AsLines(purpose, content, bInTransaction, bByKnr, bSpooled, sKnr, sUid, sPwd, sessionId, bsRemoteAdd);
+                objResult.bsResult = objMyQuery.ExecuteSql_AsLines(purpose, content, bInTransaction, bByKnr, bSpooled, sKnr, sUid, sPwd, sessionId, bsRemoteAddr);
                 objResult.bsError = objMyQuery.ErrorMessage;
                 objMyQuery.Close();
             }
@@ -211,7 +211,7 @@ namespace saWebSqlHelper
             // Remote info unavailable in Thin-Mode and will be supplied by PHP.
 
             string? sessionId = "";
-            string? bsRemoteAdd = "";
+            string? bsRemoteAddr = "";
             string? sKnr = GetParameter("itc_knr");
             string? sUid = GetParameter("itc_uid");
             string? sPwd = "";
@@ -223,7 +223,7 @@ namespace saWebSqlHelper
 
             if (objMyQuery.Connect(bsConnect))
             {
-                objResult.bsResult = objMyQuery.ExecuteSql_AsLines(purpose, content, bInTransaction, bByKnr, bSpooled, sKnr, sUid, sPwd, sessionId, bsRemoteAdd);
+                objResult.bsResult = objMyQuery.ExecuteSql_AsLines(purpose, content, bInTransaction, bByKnr, bSpooled, sKnr, sUid, sPwd, sessionId, bsRemoteAddr);
                 objResult.bsError = objMyQuery.ErrorMessage;
                 objMyQuery.Close();
             }
@@ -255,7 +255,7 @@ namespace saWebSqlHelper
             // Remote info unavailable in Thin-Mode and will be supplied by PHP.
 
             string? sessionId = "";
-            string? bsRemoteAdd = "";
+            string? bsRemoteAddr = "";
             string? sKnr = GetParameter("itc_knr");
             string? sUid = GetParameter("itc_uid");
             string? sPwd = "";
@@ -267,7 +267,7 @@ namespace saWebSqlHelper
 
             if (objMyQuery.Connect(bsConnect))
             {
-                objResult.bsResult = objMyQuery.ExecuteSql_AsLines_WithFileRefStamp(purpose, content, bInTransaction, bByKnr, bSpooled, sKnr, sUid, sPwd, sessionId, bsRemoteAdd, bsOriginalFileName, bsBase64Data);
+                objResult.bsResult = objMyQuery.ExecuteSql_AsLines_WithFileRefStamp(purpose, content, bInTransaction, bByKnr, bSpooled, sKnr, sUid, sPwd, sessionId, bsRemoteAddr, bsOriginalFileName, bsBase64Data);
                 objResult.bsError = objMyQuery.ErrorMessage;
                 objMyQuery.Close();
             }
@@ -297,7 +297,7 @@ namespace saWebSqlHelper
             // Remote info unavailable in Thin-Mode and will be supplied by PHP.
 
             string? sessionId = "";
-            string? bsRemoteAdd = "";
+            string? bsRemoteAddr = "";
             string? sKnr = GetParameter("itc_knr");
             string? sUid = GetParameter("itc_uid");
             string? sPwd = "";
@@ -309,7 +309,7 @@ namespace saWebSqlHelper
 
             if (objMyQuery.Connect(bsConnect))
             {
-                objResult.bsResult = objMyQuery.ExecuteSql_GetBlob_AsLines(purpose, content, bInTransaction, bByKnr, bSpooled, sKnr, sUid, sPwd, sessionId, bsRemoteAdd);
+                objResult.bsResult = objMyQuery.ExecuteSql_GetBlob_AsLines(purpose, content, bInTransaction, bByKnr, bSpooled, sKnr, sUid, sPwd, sessionId, bsRemoteAddr);
                 objResult.bsError = objMyQuery.ErrorMessage;
                 objMyQuery.Close();
             }
