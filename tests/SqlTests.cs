@@ -62,20 +62,20 @@ public class SqlTests : IClassFixture<SqlServerStub>
     public void PutFileRefStoresTheFileOnceAndReturnsItsStamp()
     {
         string sFile = Path.GetTempFileName();
-        File.WriteAllText(sFile, "job 8");
+        File.WriteAllText(sFile, "Rechnung");
         string sBlobs = Query("SELECT COUNT(*) AS n FROM ut_Blobs");
-        string sStamp = PutFile("job 8");
+        string sStamp = PutFile("Rechnung");
         Assert.Equal(saWebSqlHelperTools.getMD5FromFile(sFile), sStamp);
         Assert.NotEqual(sBlobs, Query("SELECT COUNT(*) AS n FROM ut_Blobs"));
         sBlobs = Query("SELECT COUNT(*) AS n FROM ut_Blobs");
-        Assert.Equal(sStamp, PutFile("job 8"));
+        Assert.Equal(sStamp, PutFile("Rechnung"));
         Assert.Equal(sBlobs, Query("SELECT COUNT(*) AS n FROM ut_Blobs"));
         Assert.Equal("", PutFile(""));
 
         IsaWebSqlReader objReader = new saWebSqlReader();
         Assert.True(objReader.Connect(m_Connect));
         objReader.ExecuteSql("SELECT x FROM missing");
-        Assert.Equal(sStamp, objReader.ExecuteSql_PutFileRef("Datei.txt", Convert.ToBase64String(Encoding.UTF8.GetBytes("job 8"))));
+        Assert.Equal(sStamp, objReader.ExecuteSql_PutFileRef("Datei.txt", Convert.ToBase64String(Encoding.UTF8.GetBytes("Rechnung"))));
         Assert.False(objReader.Error);
         objReader.Close();
     }
@@ -83,7 +83,7 @@ public class SqlTests : IClassFixture<SqlServerStub>
     [Fact]
     public void ExecuteSqlRunsTheProcedureAfterThePermissionCheck()
     {
-        string sStamp = PutFile("job 4");
+        string sStamp = PutFile("Lieferschein");
         IsaWebSqlResult objResult = Request("asp_purpose=dbo.itcproc_web_Get_FileRef&asp_content=" + sStamp + "&itc_knr=1001&itc_uid=demo&itc_pwd=demo").ExecuteSql(m_Connect);
         Assert.Equal("", objResult.GetErrorMessage());
         Assert.Equal("FileStamp;FileHandle;Extension\n" + sStamp + ";Datei.txt;txt\n", objResult.GetResult().Replace("\r\n", "\n"));
@@ -108,7 +108,7 @@ public class SqlTests : IClassFixture<SqlServerStub>
     [Fact]
     public void ExecuteSqlDirectRunsTheProcedureWithoutCheck()
     {
-        string sStamp = PutFile("job 5");
+        string sStamp = PutFile("Angebot");
         IsaWebSqlResult objResult = Request("asp_purpose=dbo.itcproc_web_Get_FileRef&asp_content=1001%3Bdemo%3B" + sStamp).ExecuteSql_Direct(m_Connect);
         Assert.Equal(sStamp, objResult.GetCsvResult().getFieldValueByName("FileStamp"));
         objResult = Request("asp_purpose=dbo.itcproc_hybrid_Check_Permission&asp_content=1001%3BRock%5C%27n%5C%27Roll").ExecuteSql_Direct(m_Connect);
@@ -120,7 +120,7 @@ public class SqlTests : IClassFixture<SqlServerStub>
     [Fact]
     public void ExecuteSqlHybridModeChecksTheUserWithoutPassword()
     {
-        string sStamp = PutFile("job 6");
+        string sStamp = PutFile("Auftrag");
         IsaWebSqlResult objResult = Request("asp_purpose=dbo.itcproc_web_Get_FileRef&asp_content=" + sStamp + "&itc_knr=1001&itc_uid=demo").ExecuteSql_HybridMode(m_Connect);
         Assert.Equal(sStamp, objResult.GetCsvResult().getFieldValueByName("FileStamp"));
         objResult = Request("asp_purpose=dbo.itcproc_web_Get_FileRef&asp_content=" + sStamp + "&itc_knr=1001&itc_uid=nobody").ExecuteSql_HybridMode(m_Connect);
@@ -130,21 +130,21 @@ public class SqlTests : IClassFixture<SqlServerStub>
     [Fact]
     public void ReadBlobHybridModeThenWriteBlobResultToFile()
     {
-        string sStamp = PutFile("job 7 Blob");
+        string sStamp = PutFile("Zeichnung");
         IsaWebSqlHelper objHelper = Request("asp_purpose=dbo.itcproc_web_Get_FileRef_Blob&asp_content=" + sStamp + "&itc_knr=1001&itc_uid=demo");
         IsaWebSqlResult objResult = objHelper.ExecuteSql_ReadBlob_HybridMode(m_Connect);
         string sFile = Path.GetTempFileName();
         Assert.True(objHelper.WriteBlobResultToFile(sFile, objResult.GetResult()));
-        Assert.Equal("job 7 Blob", File.ReadAllText(sFile));
+        Assert.Equal("Zeichnung", File.ReadAllText(sFile));
     }
 
     [Fact]
     public void HybridModeWithBlobStoresTheFileAndPassesItsStamp()
     {
         IsaWebSqlResult objResult = Request("asp_purpose=dbo.itcproc_web_Get_FileRef&itc_knr=1001&itc_uid=demo")
-            .ExecuteSql_HybridMode_WithBlob(m_Connect, "Neu.pdf", Convert.ToBase64String(Encoding.UTF8.GetBytes("job 9")));
+            .ExecuteSql_HybridMode_WithBlob(m_Connect, "Neu.pdf", Convert.ToBase64String(Encoding.UTF8.GetBytes("Neue Datei")));
         IsaWebSqlCsvResult objCsv = objResult.GetCsvResult();
-        Assert.Equal(PutFile("job 9"), objCsv.getFieldValueByName("FileStamp"));
+        Assert.Equal(PutFile("Neue Datei"), objCsv.getFieldValueByName("FileStamp"));
         Assert.Equal("Neu.pdf", objCsv.getFieldValueByName("FileHandle"));
         Assert.Equal("pdf", objCsv.getFieldValueByName("Extension"));
     }
